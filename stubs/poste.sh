@@ -10,7 +10,7 @@ cd "$1"
 shift
 # les outils du poste, sous leurs deux noms pour Process.Start de Mono
 mkdir -p c:/config
-for outil in shutdown.exe; do
+for outil in shutdown.exe message.exe; do
 	cp "$stubs/$outil" "c:/config/$outil"
 	ln -sf "c:/config/$outil" "c:\\config\\$outil"
 done

@@ -141,7 +141,7 @@ namespace GestionPostes
 				envoyeur.Bind(local) ;
 
 				// diffuser vers le port de gestion
-				remoteEP = new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, numPortGestion);
+				remoteEP = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["adresseDiffusion"]), numPortGestion);
 
 				messageEnvoi = System.Text.Encoding.UTF8.GetBytes(nom + separateurChar + adrIpv4 + separateurChar + status + separateurChar);
 
@@ -169,6 +169,7 @@ namespace GestionPostes
 					case "ghoster" :
 						Process oProcessMessage = new Process();
 						ProcessStartInfo oStartInfoMessage = new System.Diagnostics.ProcessStartInfo(cheminMessage);
+						oStartInfoMessage.UseShellExecute = false;
 
 						oProcessMessage.StartInfo = oStartInfoMessage;
 						oProcessMessage.Start() ;
