@@ -13,10 +13,15 @@ namespace Tests
 		readonly Poste poste = new Poste();
 		readonly Fm_principal fenetre = new Fm_principal();
 
+		static TestsRecupAdressesMac()
+		{
+			// net.exe de stubs/
+			Environment.SetEnvironmentVariable("PATH", Poste.Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+		}
+
 		public TestsRecupAdressesMac()
 		{
-			// net.exe de stubs/ ; le réseau est le dossier de travail
-			Environment.SetEnvironmentVariable("PATH", Poste.Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+			// le réseau est le dossier de travail
 			Environment.CurrentDirectory = poste.Dossier;
 			poste.Ecrire("wmi/PC1.txt", carte + "00:0c:29:00:00:11 IPAddress=192.168.1.11", carte + "00:0c:29:00:00:12 IPAddress=192.168.2.12,10.0.0.12");
 			poste.Ecrire("wmi/PC2.txt", carte + "00:0C:29:00:00:21 IPAddress=192.168.1.21", "Win32_NetworkAdapterConfiguration IPEnabled=false MACAddress=00:0C:29:00:00:22");
