@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -38,10 +39,18 @@ namespace Tests
 		{
 			if (!service.HasExited)
 			{
+				// mono-service ne prend SIGTERM qu'une fois OnStart fini et son gestionnaire posé
+				for (int i = 0; i < 100 && (sigCgt() & 0x4000) == 0; i++)
+				{
+					Thread.Sleep(50);
+				}
 				Process.Start("kill", "-TERM " + service.Id).WaitForExit();
 				Assert.True(service.WaitForExit(20000));
 			}
 		}
+
+		// masque des signaux que le service intercepte (SIGTERM, le signal 15 : 0x4000)
+		ulong sigCgt() => Convert.ToUInt64(File.ReadLines("/proc/" + service.Id + "/status").First(l => l.StartsWith("SigCgt:")).Substring(7).Trim(), 16);
 
 		string recevoir()
 		{
