@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using RecupAdressesMac;
 using Xunit;
@@ -53,7 +52,11 @@ namespace Tests
 		{
 			((CheckBox)fenetre.Controls["cb_clientDhcp"]).Checked = true;
 
-			Assert.All(scanner("PC1", "PC2"), ligne => Assert.Contains("/0.0.0.0/", ligne));
+			Assert.Equal(new[] {
+				"00:0C:29:00:00:11/0.0.0.0/PC1/S7",
+				"00:0C:29:00:00:12/0.0.0.0/PC1/S7",
+				"00:0C:29:00:00:21/0.0.0.0/PC2/S7"
+			}, scanner("PC1", "PC2"));
 		}
 
 		[Fact]
@@ -67,11 +70,11 @@ namespace Tests
 		[Fact]
 		public void Enregistrer_EcritLesLignesDansPostesTxt()
 		{
-			string[] lignes = scanner("PC1", "PC2");
+			scanner("PC2");
 
 			((Button)fenetre.Controls["bt_enregistrer"]).PerformClick();
 
-			Assert.Equal(lignes, File.ReadAllLines(poste[@"c:\postes.txt"]));
+			Assert.Equal(new[] { "00:0C:29:00:00:21/192.168.1.21/PC2/S7" }, File.ReadAllLines(poste[@"c:\postes.txt"]));
 		}
 	}
 }
