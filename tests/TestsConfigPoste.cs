@@ -15,6 +15,8 @@ namespace Tests
 			poste.Ecrire(@"c:\config\etat.txt", etat);
 			poste.Ecrire(@"c:\config\param.txt", "DOMAINE", "admin", "mdpLocal", "admDom", "mdpDom", "255.255.255.0");
 			poste.Ecrire("wmi/localhost.txt", "Win32_ComputerSystem Name=MASTER Domain=WORKGROUP", carte1, carte2);
+			Directory.CreateDirectory(poste["domaines"]);
+			poste.Ecrire("domaines/DOMAINE.txt", "admDom mdpDom");
 			return poste;
 		}
 
@@ -52,6 +54,20 @@ namespace Tests
 			Assert.Contains(winlogon.Elements(), v => (string)v.Attribute("name") == "DefaultDomainName" && v.Value == "DOMAINE");
 			Assert.Equal("ok", poste.Lire(@"c:\config\etat.txt"));
 			Assert.Equal("-u -f", poste.Attendre("shutdown.txt"));
+		}
+
+		[Fact]
+		public void SecondDemarrage_AjoutRefuse_ErreurSansFermerLaSession()
+		{
+			Poste poste = nouveauPoste("okNomEtAdrIP");
+			poste.Ecrire("domaines/DOMAINE.txt", "admDom autreMdp");
+
+			poste.ConfigPoste();
+
+			Assert.Contains("code 1326", poste.Lire(@"c:\config\erreur.txt"));
+			Assert.Equal("okNomEtAdrIP", poste.Lire(@"c:\config\etat.txt"));
+			Assert.Contains("Domain=WORKGROUP", File.ReadAllLines(poste["wmi/localhost.txt"])[0]);
+			Assert.False(File.Exists(poste["shutdown.txt"]) || File.Exists(poste["firewall.txt"]));
 		}
 
 		[Fact]

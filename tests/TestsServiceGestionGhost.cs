@@ -85,6 +85,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Ghoster_EchecJournaliseEtLeServiceRepondEncore()
+		{
+			File.Delete(poste[@"c:\config\boot.gho"]);
+
+			envoyer("ghoster");
+			envoyer("testerConnexion");
+
+			Assert.Equal(annonce + "okÛ", recevoir());
+			Assert.Contains("ghoster : System.IO.FileNotFoundException", File.ReadAllText(Directory.GetFiles(poste["evenements/Application"], "*.log").Single()));
+			Assert.False(File.Exists(poste["shutdown.txt"]));
+		}
+
+		[Fact]
 		public void CommandeInconnue_IgnoreeEtLeServiceRepondEncore()
 		{
 			envoyer("inconnue");

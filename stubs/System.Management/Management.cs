@@ -154,6 +154,16 @@ namespace System.Management
 					this["Name"] = parametres["Name"];
 					break;
 				case "JoinDomainOrWorkgroup":
+					// le domaine répond si domaines/NOM.txt existe ; il liste les comptes « UTILISATEUR MOTDEPASSE » qui ajoutent des postes
+					string domaine = Path.Combine("domaines", parametres["Name"] + ".txt");
+					if (!File.Exists(domaine))
+					{
+						return retour(1355); // ERROR_NO_SUCH_DOMAIN
+					}
+					if (!File.ReadAllLines(domaine).Contains(parametres["UserName"] + " " + parametres["Password"]))
+					{
+						return retour(1326); // ERROR_LOGON_FAILURE
+					}
 					this["Domain"] = parametres["Name"];
 					break;
 				default:
@@ -164,7 +174,15 @@ namespace System.Management
 			lignes[ligne] = classe + string.Concat(proprietes.Select(p => " " + p.Key + "="
 				+ (p.Value is string[] ? string.Join(",", (string[])p.Value) : p.Value)));
 			File.WriteAllLines(fichier, lignes);
-			return new ManagementBaseObject();
+			return retour(0);
+		}
+
+		// paramètres de sortie : ReturnValue, 0 si la méthode a réussi
+		private static ManagementBaseObject retour(uint code)
+		{
+			ManagementBaseObject sortie = new ManagementBaseObject();
+			sortie["ReturnValue"] = code;
+			return sortie;
 		}
 	}
 }

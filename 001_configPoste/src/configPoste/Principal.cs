@@ -137,7 +137,12 @@ namespace ConfigPoste
                                     joinDomainOrWorkgroup["Name"] = nomNetBios;
                                     joinDomainOrWorkgroup["Password"] = mdpAdmDom;
                                     joinDomainOrWorkgroup["UserName"] = nomAdmDom;
-                                    o.InvokeMethod("JoinDomainOrWorkgroup", joinDomainOrWorkgroup, null);
+                                    ManagementBaseObject retour = o.InvokeMethod("JoinDomainOrWorkgroup", joinDomainOrWorkgroup, null);
+                                    // Ajout refusé (mot de passe, contrôleur injoignable) : erreur, l'état reste okNomEtAdrIP
+                                    if ((uint)retour["ReturnValue"] != 0)
+                                    {
+                                        throw new Exception("Ajout au domaine " + nomNetBios + " impossible, code " + retour["ReturnValue"]);
+                                    }
                             }
                             break;
 

@@ -200,6 +200,14 @@ namespace GestionPostes
 			catch(Exception ex)
 			{
 				System.Diagnostics.EventLog.WriteEntry( "Administration Poste" , messageEvt + " : " + ex.ToString() , System.Diagnostics.EventLogEntryType.Error , 106 ) ;
+
+				// attendre la prochaine lecture, sauf si la socket est fermée (arrêt du service)
+				if (!(ex is ObjectDisposedException))
+				{
+					remoteEP = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
+					System.Array.Clear(message, 0, message.Length);
+					s.BeginReceiveFrom(message, 0, 1024, System.Net.Sockets.SocketFlags.None, ref remoteEP, new AsyncCallback(this.beginReceiveFrom_CallBack), null);
+				}
 			}
 		}
 
