@@ -12,8 +12,8 @@ namespace ConfigPoste
         [STAThread]
         static void Main(string[] args)
         {
-            int port1 = 65402;
-            int port2 = 65400;
+            int numPortService = 65402;
+            int numPortGestion = 65400;
             string cheminParam = @"c:\config\param.txt";
             string cheminPostes = @"c:\config\postes.txt";
             string cheminEtat = @"c:\config\etat.txt";
@@ -68,9 +68,9 @@ namespace ConfigPoste
                             string ipAssociee = "";
 
                             // Pour chaque interface réseau activée
-                            ObjectQuery query2 = new ObjectQuery("select * from Win32_NetworkAdapterConfiguration where IPEnabled=true");
-                            ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(scope, query2);
-                            ManagementObjectCollection objs = searcher2.Get();
+                            ObjectQuery query = new ObjectQuery("select * from Win32_NetworkAdapterConfiguration where IPEnabled=true");
+                            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                            ManagementObjectCollection objs = searcher.Get();
                             foreach (ManagementObject resultats in objs)
                             {
                                 
@@ -100,9 +100,9 @@ namespace ConfigPoste
                             }
                             
                             // Nommer le poste
-                            query2 = new ObjectQuery("select * from Win32_ComputerSystem");
-                            searcher2 = new ManagementObjectSearcher(scope, query2);
-                            objs = searcher2.Get();
+                            query = new ObjectQuery("select * from Win32_ComputerSystem");
+                            searcher = new ManagementObjectSearcher(scope, query);
+                            objs = searcher.Get();
                             foreach (ManagementObject o in objs)
                             {
                                 ManagementBaseObject objRename = o.GetMethodParameters("Rename");
@@ -125,10 +125,9 @@ namespace ConfigPoste
                         case "okNomEtAdrIP":
                             // Permettre ajout au domaine
                             scope = new ManagementScope(@"\\.\root\cimv2");
-                            string queryString2 = "select * from Win32_ComputerSystem";
-                            query2 = new ObjectQuery(queryString2);
-                            searcher2 = new ManagementObjectSearcher(scope, query2);
-                            objs = searcher2.Get();
+                            query = new ObjectQuery("select * from Win32_ComputerSystem");
+                            searcher = new ManagementObjectSearcher(scope, query);
+                            objs = searcher.Get();
                             foreach (ManagementObject o in objs)
                             {
                                     ManagementBaseObject joinDomainOrWorkgroup = o.GetMethodParameters("JoinDomainOrWorkgroup");
@@ -151,7 +150,7 @@ namespace ConfigPoste
                     }
               
                     // Autoriser ports 65400 et 65402 pour le logiciel d'admin 
-                    ProcessStartInfo data = new ProcessStartInfo("netsh", " firewall add portopening UDP " + port2 + " admPoste1");
+                    ProcessStartInfo data = new ProcessStartInfo("netsh", " firewall add portopening UDP " + numPortGestion + " admPoste1");
                     data.CreateNoWindow = true;
                     data.UseShellExecute = false;
                     Process autoriser = new Process();
@@ -159,7 +158,7 @@ namespace ConfigPoste
                     autoriser.Start();
                     autoriser.WaitForExit();
 
-                    data = new ProcessStartInfo("netsh", " firewall add portopening UDP " + port1 + " admPoste2");
+                    data = new ProcessStartInfo("netsh", " firewall add portopening UDP " + numPortService + " admPoste2");
                     data.CreateNoWindow = true;
                     data.UseShellExecute = false;
                     autoriser = new Process();
