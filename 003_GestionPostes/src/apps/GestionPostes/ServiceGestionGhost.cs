@@ -41,7 +41,7 @@ namespace GestionPostes
 		}
 
 		/// <summary> 
-		/// Méthode requise pour la prise en charge du concepteur - ne demodifiez pas
+		/// Méthode requise pour la prise en charge du concepteur - ne modifiez pas
 		/// le contenu de cette méthode avec l'éditeur de code.
 		/// </summary>
 		private void InitializeComponent()
@@ -89,7 +89,7 @@ namespace GestionPostes
 				// recevoir dans un tableau de 1024 octets
 				remoteEP = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
 				System.Array.Clear(message, 0, message.Length);
-				s.BeginReceiveFrom(message, 0, 1024, System.Net.Sockets.SocketFlags.None, ref remoteEP, new AsyncCallback(this.beginReceiveFrom_CallBack), null);
+				s.BeginReceiveFrom(message, 0, message.Length, System.Net.Sockets.SocketFlags.None, ref remoteEP, new AsyncCallback(this.beginReceiveFrom_CallBack), null);
 				envoyerConnexion(true);
 			}
 			catch(Exception ex)
@@ -195,7 +195,7 @@ namespace GestionPostes
 				System.Array.Clear(message, 0, message.Length);
 
 				// attendre la prochaine lecture
-				s.BeginReceiveFrom(message, 0, 1024, System.Net.Sockets.SocketFlags.None, ref remoteEP, new AsyncCallback(this.beginReceiveFrom_CallBack), null);
+				s.BeginReceiveFrom(message, 0, message.Length, System.Net.Sockets.SocketFlags.None, ref remoteEP, new AsyncCallback(this.beginReceiveFrom_CallBack), null);
 			}
 			catch(Exception ex)
 			{
@@ -206,7 +206,7 @@ namespace GestionPostes
 				{
 					remoteEP = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
 					System.Array.Clear(message, 0, message.Length);
-					s.BeginReceiveFrom(message, 0, 1024, System.Net.Sockets.SocketFlags.None, ref remoteEP, new AsyncCallback(this.beginReceiveFrom_CallBack), null);
+					s.BeginReceiveFrom(message, 0, message.Length, System.Net.Sockets.SocketFlags.None, ref remoteEP, new AsyncCallback(this.beginReceiveFrom_CallBack), null);
 				}
 			}
 		}
